@@ -82,8 +82,9 @@ namespace CmnDatabaseExt
     {
       if (m_BufferPos >= m_BufferedSize)
       {
-        m_BufferPos = 0;
+        // Read() moves m_BufferPos through the buffer it fills, so it is reset afterwards.
         m_BufferedSize = Read(m_Buffer, 0, m_Buffer.Length);
+        m_BufferPos = 0;
       }
 
       if (m_BufferPos >= m_BufferedSize)
@@ -96,8 +97,9 @@ namespace CmnDatabaseExt
     {
       if (m_BufferPos >= m_BufferedSize)
       {
-        m_BufferPos = 0;
+        // Read() moves m_BufferPos through the buffer it fills, so it is reset afterwards.
         m_BufferedSize = Read(m_Buffer, 0, m_Buffer.Length);
+        m_BufferPos = 0;
       }
 
       if (m_BufferPos >= m_BufferedSize)

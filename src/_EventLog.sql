@@ -1,0 +1,9 @@
+CREATE TABLE [dbo].[_EventLog](
+  ID BIGINT IDENTITY(1,1) PRIMARY KEY,
+  EventTime DATETIME2,
+  Level INT,
+  Logger NVARCHAR(MAX),
+  ThreadName NVARCHAR(MAX),
+  Message NVARCHAR(MAX),
+  UserGUID NVARCHAR(MAX)
+);
