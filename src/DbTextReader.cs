@@ -33,7 +33,7 @@ namespace CmnDatabaseExt
     protected int m_BufferedSize;
     protected int m_CharsProcessed;
 
-    // Must be SELECT SUBSTRING(Text, @fieldOffset, @maxLength) FROM ...
+    // Must be SELECT SUBSTRING(Text, @fieldOffset + 1, @maxLength) FROM ...
     //
     public DbTextReader(SqlProcessor proc, string query, Func<List<object>> createSqlParams = null)
     {
@@ -82,7 +82,7 @@ namespace CmnDatabaseExt
     {
       if (m_BufferPos >= m_BufferedSize)
       {
-        // Read() moves m_BufferPos through the buffer it fills, so it is reset afterwards.
+        // Read(char[], ...) moves m_BufferPos through the buffer it fills, so it is reset after it.
         m_BufferedSize = Read(m_Buffer, 0, m_Buffer.Length);
         m_BufferPos = 0;
       }
@@ -97,7 +97,7 @@ namespace CmnDatabaseExt
     {
       if (m_BufferPos >= m_BufferedSize)
       {
-        // Read() moves m_BufferPos through the buffer it fills, so it is reset afterwards.
+        // Read(char[], ...) moves m_BufferPos through the buffer it fills, so it is reset after it.
         m_BufferedSize = Read(m_Buffer, 0, m_Buffer.Length);
         m_BufferPos = 0;
       }

@@ -3,8 +3,8 @@
  * does not run on these machines. A TDS server on 127.0.0.1 that System.Data.SqlClient logs in to
  * (no encryption), running on in-memory tables only the statements that the library, its example
  * and its tests send, parsed with Microsoft.SqlServer.TransactSql.ScriptDom; anything else is
- * answered with an error that names it. Transactions are acknowledged, but each statement takes
- * effect at once and a rollback undoes nothing.
+ * answered with an error that names it. A rollback puts back the tables as they were at the
+ * transaction's start, changes of other connections included; types and procedures stay.
  * Start: dotnet run --project stubs/SqlServer -- PORT CLOCK_OFFSET_SECONDS
  */
 using Microsoft.SqlServer.TransactSql.ScriptDom;
@@ -137,6 +137,13 @@ namespace SqlServerStandIn
     public int IdentityColumn = -1;
     public long Seed, Increment;
     public long? LastIdentity;
+
+    public Table Copy()
+    {
+      var table = (Table)MemberwiseClone();
+      table.Rows = Rows.Select(row => (object[])row.Clone()).ToList();
+      return table;
+    }
   }
 
   class SqlError : Exception
@@ -160,6 +167,7 @@ namespace SqlServerStandIn
     protected string m_Proc;
     protected int m_Line;
     protected long m_Transaction;
+    protected Dictionary<string, Table> m_SavedTables;
 
     internal static Dictionary<string, T> Map<T>()
     {
@@ -197,7 +205,12 @@ namespace SqlServerStandIn
           int request = r.ReadUInt16();
           byte envChange = (byte)(request == 5 ? 8 : request == 7 ? 9 : request == 8 ? 10 : throw new SqlError(String.Format("Transaction request {0} not supported by the stand-in.", request), 40000));
           if (envChange == 8)
+          {
             m_Transaction = ++m_Server.m_TransactionCount;
+            m_SavedTables = m_Server.m_Tables.ToDictionary(item => item.Key, item => item.Value.Copy(), StringComparer.OrdinalIgnoreCase);
+          }
+          if (envChange == 10)
+            m_Server.m_Tables = m_SavedTables;
           Token(w, 0xE3, t => { t.Write(envChange); if (envChange != 8) t.Write((byte)0); t.Write((byte)8); t.Write(m_Transaction); if (envChange == 8) t.Write((byte)0); });
         }
         else

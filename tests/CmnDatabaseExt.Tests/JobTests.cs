@@ -96,8 +96,11 @@ namespace CmnDatabaseExt.Tests
       Execute(cs, "EXEC [dbo].[_pdbproc_DbLogProcs_LogEvent] 40000, N'L', N'M'");
       Dta.ExecuteInTransaction(proc => new DbLogProcs(new ProcBase(proc)).DeclareAll(false), cs, 60);
       Assert.Throws<SqlException>(() => Execute(cs, "EXEC [dbo].[_pdbproc_DbLogProcs_LogEvent] 40000, N'L', N'M'"));
-      // Dropped in reverse order: the type as well, else it could not be created again.
+      // The type was dropped as well, else it could not be created again; drops go in reverse order.
       Dta.ExecuteInTransaction(proc => new DbLogProcs(new ProcBase(proc)).DeclareAll(true), cs, 60);
+      var order = new List<int>();
+      new ProcBase(null).DeclareItems(false, b => order.Add(1), b => order.Add(2));
+      Assert.Equal(new[] { 2, 1 }, order);
     }
 
     [Fact]
@@ -127,7 +130,7 @@ namespace CmnDatabaseExt.Tests
       for (int n = 0; n < 3; n++)
         LogManager.GetLogger("Trim").Info(n);
       DbLogAppender.FlushLog();
-      Assert.Equal(new object[] { 60001L, 120001L }, WaitForRows(cs, r => r.Count == 2).Select(r => r[0]));
+      Assert.Equal(new object[] { 60001L, 120001L }, WaitForRows(cs, r => r.Count == 2 && (long)r[0][0] > 1).Select(r => r[0]));
     }
 
     [Fact]
