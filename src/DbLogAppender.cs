@@ -153,7 +153,8 @@ namespace CmnDatabaseExt
 
                   // Set before the insert, so reaching the server clock counts as success even if
                   // the insert later fails.
-                  m_AccessErrorCount = -1;
+                  lock (m_Lock)
+                    m_AccessErrorCount = -1;
 
                   var paramEventTable = new SqlParameter("@eventTable", eventTable);
                   paramEventTable.SqlDbType = SqlDbType.Structured;
@@ -174,9 +175,10 @@ namespace CmnDatabaseExt
                   DebugHelp.TRACE("Logging exception: {0}\n", ex.ToString());
                   // After ten failures with no earlier success, the connection string is cleared
                   // and every later batch is skipped, with a trace, until one is set again.
-                  if (m_AccessErrorCount >= 0)
-                    if (++m_AccessErrorCount >= 10)
-                      ConnectionString = null;
+                  lock (m_Lock)
+                    if (m_AccessErrorCount >= 0)
+                      if (++m_AccessErrorCount >= 10)
+                        ConnectionString = null;
                 }
               }, ConnectionString, 60);
           });

@@ -136,11 +136,11 @@ BEGIN
     SET @eventXML.modify(N'replace value of (/LogEvent/Message/text())[1] with sql:variable(""@message"")');
   END;
 
-  DECLARE @eventStr NVARCHAR(MAX) = N'{LOG_EVENT_PREFIX}' + CAST(@eventXML AS NVARCHAR(MAX));
+  DECLARE @eventStr NVARCHAR(MAX) = REPLACE(N'{LOG_EVENT_PREFIX}' + CAST(@eventXML AS NVARCHAR(MAX)), N'%', N'%%');
 
   --
   -- Raising an error with a severity less than 10 just produces a message that can be processed by
-  -- an appropriate event handler.
+  -- an appropriate event handler. RAISERROR reads the text as a format string, so each % is doubled.
   --
   RAISERROR(@eventStr, 0, 0) WITH NOWAIT;
 

@@ -370,7 +370,9 @@ namespace SqlServerStandIn
           Message(0xAB, ToText(Eval(print.Expression)), 0, 0, 1);
           break;
         case RaiseErrorStatement raise:
-          var error = new SqlError(ToText(Eval(raise.FirstParameter)), 50000, Convert.ToInt32(Eval(raise.SecondParameter)), Convert.ToInt32(Eval(raise.ThirdParameter)));
+          // The text is a format string: "%%" gives "%"; substitutions are not supported.
+          string text = Regex.Replace(ToText(Eval(raise.FirstParameter)), "%.?", m => m.Value == "%%" ? "%" : throw Unsupported(raise));
+          var error = new SqlError(text, 50000, Convert.ToInt32(Eval(raise.SecondParameter)), Convert.ToInt32(Eval(raise.ThirdParameter)));
           if (error.Class > 10)
             throw error;
           Message(0xAB, error.Message, error.Number, error.Class, error.State);
@@ -701,6 +703,8 @@ namespace SqlServerStandIn
         case "IDENT_CURRENT":
           // Before the first insert, the seed.
           return m_Server.m_Tables.TryGetValue(((string)args[0]).Split('.').Last().Trim('[', ']'), out Table table) ? table.LastIdentity ?? table.Seed : null;
+        case "REPLACE":
+          return args.Contains(null) ? null : ((string)args[0]).Replace((string)args[1], (string)args[2]);
         case "SUBSTRING":
           if (args[0] is null)
             return null;

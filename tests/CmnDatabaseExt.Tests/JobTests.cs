@@ -166,13 +166,13 @@ namespace CmnDatabaseExt.Tests
     public void DbLogHandler_TurnsServerMessagesIntoEvents()
     {
       var cs = NewServer();
-      Execute(cs, "EXEC [dbo].[_pdbproc_DbLogProcs_LogEvent] 60000, N'TSql', N'<b>&'; EXEC [dbo].[_pdbproc_DbLogProcs_LogEvent] 12345, N'TSql', N'odd'; PRINT N'printed'; RAISERROR(N'raised', 5, 1);", DbLogAppender.DbLogHandler);
+      Execute(cs, "EXEC [dbo].[_pdbproc_DbLogProcs_LogEvent] 60000, N'TSql', N'<b>& 5% off'; EXEC [dbo].[_pdbproc_DbLogProcs_LogEvent] 12345, N'TSql', N'odd'; PRINT N'printed'; RAISERROR(N'raised', 5, 1);", DbLogAppender.DbLogHandler);
       // Nothing of this test is to reach _EventLog.
       DbLogAppender.ConnectionString = null;
       DbLogAppender.FlushLog();
 
       LoggingEvent[] events = s_Memory.GetEvents();
-      Assert.Equal(new[] { "WARN TSql <b>&", "12345 TSql odd", "FINEST SQL Server printed", "INFO SQL Server raised" }, events.Select(e => String.Format("{0} {1} {2}", e.Level.Name, e.LoggerName, e.RenderedMessage)));
+      Assert.Equal(new[] { "WARN TSql <b>& 5% off", "12345 TSql odd", "FINEST SQL Server printed", "INFO SQL Server raised" }, events.Select(e => String.Format("{0} {1} {2}", e.Level.Name, e.LoggerName, e.RenderedMessage)));
       Assert.Equal(12345, events[1].Level.Value);
       AssertServerTime(events[0].TimeStampUtc);
       Assert.Equal(DbLogAppender.TimeBase.SQL, events[0].Properties[DbLogAppender.TimeBasePropName]);
@@ -193,6 +193,8 @@ namespace CmnDatabaseExt.Tests
         }
         using (var reader = new DbTextReader(proc, "Docs", "Body", "ID = @id", idParams(2)))
           Assert.Equal((-1, ""), (reader.Peek(), reader.ReadToEnd()));
+        using (var reader = new DbTextReader(proc, "Docs", "Body", "ID = @id", idParams(1)))
+          Assert.Equal(text[0], reader.Read());
       }, cs, 60);
 
       using (var context = new DbContext(new SqlConnection(cs.ToString()), true))
