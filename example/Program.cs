@@ -1,5 +1,5 @@
 /*
- * An application that uses every job of CmnDatabaseExt against the server that its connection
+ * An application that uses every part of CmnDatabaseExt against the server that its connection
  * string names: a SQL Server, or the stand-in in stubs/SqlServer.
  */
 using CmnDatabaseExt;

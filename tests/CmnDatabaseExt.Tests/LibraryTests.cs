@@ -20,7 +20,7 @@ using Dta = CmnDatabaseExt.DbExtensions;
 namespace CmnDatabaseExt.Tests
 {
   // One class: the appender's state is static, so these tests must not run in parallel.
-  public class JobTests
+  public class LibraryTests
   {
     class TestAppender : DbLogAppender
     {
@@ -29,12 +29,12 @@ namespace CmnDatabaseExt.Tests
 
     static readonly MemoryAppender s_Memory = new MemoryAppender();
 
-    static JobTests()
+    static LibraryTests()
     {
       AppDomain.CurrentDomain.SetPrincipalPolicy(PrincipalPolicy.UnauthenticatedPrincipal);
       var dbAppender = new TestAppender { BufferSize = 100 };
       dbAppender.ActivateOptions();
-      BasicConfigurator.Configure(LogManager.GetRepository(typeof(JobTests).Assembly), s_Memory, dbAppender);
+      BasicConfigurator.Configure(LogManager.GetRepository(typeof(LibraryTests).Assembly), s_Memory, dbAppender);
     }
 
     /// <summary>
