@@ -200,14 +200,11 @@ namespace CmnDatabaseExt
     /// </summary>
     public static void FlushLog()
     {
-      bool bLogFound = false;
-
       foreach (var appender in LogManager.GetRepository(Assembly.GetCallingAssembly()).GetAppenders())
       {
         var bas = appender as BufferingAppenderSkeleton;
         if (bas != null)
         {
-          bLogFound = true;
           bas.Flush();
         }
       }
